@@ -21,6 +21,9 @@ namespace Updater
 
         static async Task Main(string[] args)
         {
+            if (args.Length > 0)
+                downloadUrl = args[0];
+
             try
             {
                 Log("Updater başladı.");
