@@ -47,20 +47,20 @@ check "whole update" '! ps -o stat= -p $a,$b | grep -qv Z &&
     grep -q "Updater işlemi tamamlandı." "$TMPDIR/out"'
 
 update not-installed GibeImzaAraciKurulum.zip
-check "product not installed" 'grep -q "HATA: .*Uninstall başarısız" "$log" && [ ! -e "$TMPDIR/GibEImzaUpdate" ]'
+check "product not installed" 'grep -q "HATA: .*Uninstall başarısız" "$log" && ! grep -q "setup.exe başlatıldı" "$log"'
 
 update not-found missing.zip installed
-check "download answered 404" 'grep -q "HATA: .*404" "$log"'
+check "download answered 404" 'grep -q "HATA: .*404" "$log" && [ -f "$TMPDIR/msi-products/$code" ]'
 head -c 50000 /dev/urandom > "$served/small.zip"
 update small small.zip installed
-check "download under 100 KB" 'grep -q "HATA: .*İndirilen dosya geçersiz veya çok küçük." "$log"'
+check "download under 100 KB" 'grep -q "HATA: .*İndirilen dosya geçersiz veya çok küçük." "$log" && [ -f "$TMPDIR/msi-products/$code" ]'
 
 package no-msi.zip "GİB e-İmza Aracı/Kurulum (setup).exe"
 update no-msi no-msi.zip installed
-check "package without its MSI" 'grep -q "HATA: .*MSI dosyası bulunamadı." "$log"'
+check "package without its MSI" 'grep -q "HATA: .*MSI dosyası bulunamadı." "$log" && [ -f "$TMPDIR/msi-products/$code" ]'
 package no-setup.zip "GİB e-İmza Aracı/GibeImzaAraciKurulum.msi"
 update no-setup no-setup.zip installed
-check "package without its setup" 'grep -q "HATA: .*Kurulum (setup).exe bulunamadı." "$log"'
+check "package without its setup" 'grep -q "HATA: .*Kurulum (setup).exe bulunamadı." "$log" && [ -f "$TMPDIR/msi-products/$code" ]'
 
 echo "$passed passed, $failed failed"
 [ $failed -eq 0 ]

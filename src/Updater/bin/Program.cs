@@ -30,10 +30,6 @@ namespace Updater
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                CloseApplication();
-
-                UninstallWithProductCode();
-
                 await DownloadAndInstall();
 
                 Log("Updater işlemi tamamlandı.");
@@ -227,6 +223,10 @@ namespace Updater
                     "Kurulum (setup).exe bulunamadı.");
 
             Log("setup.exe bulundu: " + setup);
+
+            CloseApplication();
+
+            UninstallWithProductCode();
 
 
             ProcessStartInfo psi =
