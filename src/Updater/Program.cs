@@ -36,7 +36,6 @@ namespace Updater
             }
             catch (Exception exception)
             {
-                
                 Log("HATA: " + exception);
             }
         }
@@ -58,7 +57,6 @@ namespace Updater
                 }
                 catch (Exception exception)
                 {
-                   
                     Log("Process kapatma hatası: " + exception.Message);
                 }
             }
